@@ -3,7 +3,7 @@ using System;
 namespace Unit
 {
     // 단위 테이블 클래스
-    class UnitConversion
+    public class UnitConversion
     {
         #region 단위 상수 정의
         // 주파수 단위
