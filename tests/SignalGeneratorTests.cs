@@ -40,6 +40,21 @@ namespace TSG2019.Tests
       return generator;
     }
 
+    /// <summary>
+    /// Calls ExcuteRxPacket once a reply, each expected to answer status 0, and keeps the progress.
+    /// </summary>
+    private static List<Double> ReadReplies(SignalGenerator _Generator, Int32 _Count)
+    {
+      List<Double> progress = new List<Double>();
+      Double value = 0;
+      for (Int32 i = 0; i < _Count; i++)
+      {
+        Assert.Equal(0, _Generator.ExcuteRxPacket(ref value));
+        progress.Add(value);
+      }
+      return progress;
+    }
+
     private static String WriteLines(IEnumerable<String> _Lines)
     {
       String path = Path.GetTempFileName();
@@ -250,13 +265,7 @@ namespace TSG2019.Tests
       String path = WriteLines(hopping.Select(f => f.ToString()));
 
       Assert.Equal(1, generator.SendHoppingFile(path));
-      List<Double> progress = new List<Double>();
-      Double value = 0;
-      for (Int32 i = 0; i < 5; i++)
-      {
-        Assert.Equal(0, generator.ExcuteRxPacket(ref value));
-        progress.Add(value);
-      }
+      List<Double> progress = ReadReplies(generator, 5);
       File.Delete(path);
 
       Assert.Equal(new[] { 0.2, 0.4, 0.6, 0.8, 1.0 }, progress);
@@ -302,13 +311,7 @@ namespace TSG2019.Tests
       String path = WriteLines(Enumerable.Range(0, 30).Select(i => i + "," + (4095 - i)));
 
       Assert.Equal(1, generator.SendIQRawDataFile(path));
-      List<Double> progress = new List<Double>();
-      Double value = 0;
-      for (Int32 i = 0; i < 4; i++)
-      {
-        Assert.Equal(0, generator.ExcuteRxPacket(ref value));
-        progress.Add(value);
-      }
+      List<Double> progress = ReadReplies(generator, 4);
       File.Delete(path);
 
       Assert.Equal(new[] { 0.25, 0.5, 0.75, 1.0 }, progress);
