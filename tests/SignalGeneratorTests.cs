@@ -333,5 +333,21 @@ namespace TSG2019.Tests
       Double progress = 0;
       Assert.Equal(2, generator.ExcuteRxPacket(ref progress));
     }
+
+    [Fact]
+    public void LeavesNoBufferPinnedAfterSendingAndReading()
+    {
+      SignalGenerator generator = Capture(SerialOfVSG6G2);
+      Double progress = 0;
+      GC.Collect();
+      Int64 pinnedBefore = GC.GetGCMemoryInfo(GCKind.FullBlocking).PinnedObjectsCount;
+      for (Int32 i = 0; i < 100; i++)
+      {
+        generator.SetRfOn(true);
+        generator.ExcuteRxPacket(ref progress);
+      }
+      GC.Collect();
+      Assert.InRange(GC.GetGCMemoryInfo(GCKind.FullBlocking).PinnedObjectsCount, 0, pinnedBefore + 10);
+    }
   }
 }

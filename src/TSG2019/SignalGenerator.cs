@@ -722,7 +722,14 @@ namespace TSG2019
       // Purges both directions and both queues (flags 1|2|4|8) before each write, so stale replies
       // from an earlier command are not read as the answer to this one.
       Win32.Kernel.PurgeComm(_handle, 0x0001 | 0x0002 | 0x0004 | 0x0008);
-      return (Win32.Kernel.WriteFile(_handle, ptr, _txBufferSize, ref txSize, ref overlap));
+      try
+      {
+        return (Win32.Kernel.WriteFile(_handle, ptr, _txBufferSize, ref txSize, ref overlap));
+      }
+      finally
+      {
+        gch.Free();
+      }
     }
 
     private int ReceivePacket(IntPtr _handle,ref Byte[] _rxBuffer)
@@ -735,7 +742,14 @@ namespace TSG2019
 
       int txSize = 0;
 
-      return (Win32.Kernel.ReadFile(_handle, ptr, _rxBuffer.Length, ref txSize, ref overlap));
+      try
+      {
+        return (Win32.Kernel.ReadFile(_handle, ptr, _rxBuffer.Length, ref txSize, ref overlap));
+      }
+      finally
+      {
+        gch.Free();
+      }
     }
     #endregion
 
