@@ -815,7 +815,7 @@ namespace TSG2019
         curTSGDongle.VSG2018Para.RfOn = RfOn;
         // RF on, working mode, clock, low band and IQ mode share one word. Each of these setters
         // therefore resends the whole word (SubID 0x01) from the cached values.
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x01);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Working_Mode));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -828,7 +828,7 @@ namespace TSG2019
       try
       {
         curTSGDongle.VSG2018Para.WorkingMode = WorkingMode;
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x01);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Working_Mode));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -841,7 +841,7 @@ namespace TSG2019
       try
       {
         curTSGDongle.VSG2018Para.ClockMode = ClockMode;
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x01);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Working_Mode));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -868,7 +868,7 @@ namespace TSG2019
           curTSGDongle.VSG2018Para.AttValue = Convert.ToUInt16(((15 - curTSGDongle.VSG2018Para.Amplitude) * 4));
         }
 
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x01);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Working_Mode));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -881,7 +881,7 @@ namespace TSG2019
       try
       {
         curTSGDongle.VSG2018Para.IQMode = IQMode;
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x01);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Working_Mode));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -896,7 +896,7 @@ namespace TSG2019
         curTSGDongle.VSG2018Para.Frequency = StartFrequency;
         curTSGDongle.VSG2018Para.StepFrequency = StepFrequency;
         curTSGDongle.VSG2018Para.Points = Points;
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x02);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Frequency));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -1014,7 +1014,7 @@ namespace TSG2019
         curTSGDongle.VSG2018Para.SignalOnPeriod = Convert.ToUInt16(_regOnPeriod);
         curTSGDongle.VSG2018Para.SignalOnPrescaler = _regOnPrescaler;
 
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x04);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Timer));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -1104,7 +1104,7 @@ namespace TSG2019
         curTSGDongle.VSG2018Para.Amplitude = _ampl;
         curTSGDongle.VSG2018Para.AttValue = _attvalue;
 
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x08);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.Amplitude));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
@@ -1118,7 +1118,7 @@ namespace TSG2019
       {
         // The device takes the step count minus 1. GetIQStepCount adds the 1 back.
         curTSGDongle.VSG2018Para.IQStep = IqStepCount = IqStepCount - 1;
-        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), 0x10);
+        Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.IQ_Step_Count));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
       catch
