@@ -258,10 +258,10 @@ namespace TSG2019
               {
                 for (int i = word.GetLowerBound(0); i <= word.GetUpperBound(0); i++) //Limit Check
                 {
-                  UInt16 iqLimit = 0;
-                  if (UInt16.TryParse(word[i], out iqLimit))
+                  UInt16 iqValue = 0;
+                  if (UInt16.TryParse(word[i], out iqValue))
                   {
-                    if (iqLimit > IQ_Max_Value)
+                    if (iqValue > IQ_Max_Value)
                     {
                       valid = false; //exceed IQ i/q limit
                     }
@@ -486,18 +486,18 @@ namespace TSG2019
       }
       else
       {
-        Byte Number_Of_ELement = 0;
+        Byte Number_Of_Element = 0;
 
         if (_Array.Count > Block * ElementPerBlock)
         {
-          Number_Of_ELement = ElementPerBlock;
+          Number_Of_Element = ElementPerBlock;
         }
         else
         {
-          Number_Of_ELement = Convert.ToByte(_Array.Count - (Block - 1) * ElementPerBlock);
+          Number_Of_Element = Convert.ToByte(_Array.Count - (Block - 1) * ElementPerBlock);
         }
 
-        for (Byte i = 0; i < Number_Of_ELement; i++)
+        for (Byte i = 0; i < Number_Of_Element; i++)
         {
           _Buffer[cnt++] = Convert.ToByte((_Array[i + (Block - 1) * ElementPerBlock]) & 0xFF);
           _Buffer[cnt++] = Convert.ToByte((_Array[i + (Block - 1) * ElementPerBlock] >> 8) & 0xFF);
@@ -534,18 +534,18 @@ namespace TSG2019
       }
       else
       {
-        Byte Number_Of_ELement = 0;
+        Byte Number_Of_Element = 0;
 
         if (_Array.Count > Block * ElementPerBlock)
         {
-          Number_Of_ELement = ElementPerBlock;
+          Number_Of_Element = ElementPerBlock;
         }
         else
         {
-          Number_Of_ELement = Convert.ToByte(_Array.Count - (Block - 1) * ElementPerBlock);
+          Number_Of_Element = Convert.ToByte(_Array.Count - (Block - 1) * ElementPerBlock);
         }
 
-        for (Byte i = 0; i < Number_Of_ELement; i++)
+        for (Byte i = 0; i < Number_Of_Element; i++)
         {
           _Buffer[cnt++] = Convert.ToByte((_Array[i + (Block - 1) * ElementPerBlock]) & 0xFF);
           _Buffer[cnt++] = Convert.ToByte((_Array[i + (Block - 1) * ElementPerBlock] >> 8) & 0xFF);
@@ -691,21 +691,21 @@ namespace TSG2019
         _delay = 5;
       else
       {
-        // Example: on, 1300 ns gives a = 260/125 + 5 = 7. The bounds are 1290 and 1415, and 1300
-        // is closer to 1290, so the code is 7.
-        UInt32 a = (_interval - (SignalOff ? RapidPulseDelayConst : 0) - 1040) / 125 + 5;
-        UInt32 lowBound = (a - 5) * 125 + 1040;
-        UInt32 highBound = (a + 1 - 5) * 125 + 1040;
+        // Example: on, 1300 ns gives code = 260/125 + 5 = 7. The bounds are 1290 and 1415, and
+        // 1300 is closer to 1290, so the code stays 7.
+        UInt32 code = (_interval - (SignalOff ? RapidPulseDelayConst : 0) - 1040) / 125 + 5;
+        UInt32 lowBound = (code - 5) * 125 + 1040;
+        UInt32 highBound = (code + 1 - 5) * 125 + 1040;
         if (highBound < RapidPulseThreshold)
         {
-          UInt32 aaSum = _interval - (SignalOff ? RapidPulseDelayConst : 0);
-          if (aaSum - lowBound > highBound - aaSum)
-            _delay = a + 1;
+          UInt32 netInterval = _interval - (SignalOff ? RapidPulseDelayConst : 0);
+          if (netInterval - lowBound > highBound - netInterval)
+            _delay = code + 1;
           else
-            _delay = a;
+            _delay = code;
         }
         else
-          _delay = a;
+          _delay = code;
       }
     }
 
@@ -740,11 +740,11 @@ namespace TSG2019
       GCHandle gch = GCHandle.Alloc(_rxBuffer, GCHandleType.Pinned);
       IntPtr ptr = gch.AddrOfPinnedObject();
 
-      int txSize = 0;
+      int rxSize = 0;
 
       try
       {
-        return (Win32.Kernel.ReadFile(_handle, ptr, _rxBuffer.Length, ref txSize, ref overlap));
+        return (Win32.Kernel.ReadFile(_handle, ptr, _rxBuffer.Length, ref rxSize, ref overlap));
       }
       finally
       {
