@@ -473,7 +473,7 @@ namespace TSG2019
     {
 
       // Bit 15 of the SubID is a flag, so it is masked off to get the block number.
-      UInt16 Block = Convert.ToUInt16((Convert.ToUInt16(_Buffer[3]) | Convert.ToUInt16(_Buffer[4] << 8)) & 0x7FFF);
+      UInt16 Block = Convert.ToUInt16((_Buffer[3] | (_Buffer[4] << 8)) & 0x7FFF);
 
       Byte ElementPerBlock = 6;
       Byte cnt = 6;
@@ -519,7 +519,7 @@ namespace TSG2019
     private Byte Make_Data_Field(List<uint> _Array, ref Byte[] _Buffer)
     {
 
-      UInt16 Block = Convert.ToUInt16((Convert.ToUInt16(_Buffer[3]) | Convert.ToUInt16(_Buffer[4] << 8)) & 0x7FFF);
+      UInt16 Block = Convert.ToUInt16((_Buffer[3] | (_Buffer[4] << 8)) & 0x7FFF);
 
       Byte ElementPerBlock = 13;
       Byte cnt = 6;
@@ -1070,9 +1070,9 @@ namespace TSG2019
           }
 
           if (curTSGDongle.VSG2018Para.LowBand)
-          { _ampl = 0.0 - Convert.ToDouble(_attvalue) / 4.0; }
+          { _ampl = 0.0 - _attvalue / 4.0; }
           else
-          { _ampl = 10.0 - Convert.ToDouble(_attvalue) / 4.0; }
+          { _ampl = 10.0 - _attvalue / 4.0; }
         }
         else if (GetDongleType(curTSGDongle.USBDongleInfo.SerialNumber) == DongleType.VSG2G5)
         {
@@ -1096,9 +1096,9 @@ namespace TSG2019
           }
 
           if (curTSGDongle.VSG2018Para.LowBand)
-          { _ampl = 0.0 - Convert.ToDouble(_attvalue) / 4.0; }
+          { _ampl = 0.0 - _attvalue / 4.0; }
           else
-          { _ampl = 15.0 - Convert.ToDouble(_attvalue) / 4.0; }
+          { _ampl = 15.0 - _attvalue / 4.0; }
         }
 
         curTSGDongle.VSG2018Para.Amplitude = _ampl;
@@ -1117,7 +1117,7 @@ namespace TSG2019
       try
       {
         // The device takes the step count minus 1. GetIQStepCount adds the 1 back.
-        curTSGDongle.VSG2018Para.IQStep = IqStepCount = IqStepCount - 1;
+        curTSGDongle.VSG2018Para.IQStep = IqStepCount - 1;
         Make_Command(curTSGDongle.VSG2018Para, ref TxBuffer, Convert.ToByte(ID.Set_Configuration_To_Dongle), Convert.ToUInt16(SubIDOption.IQ_Step_Count));
         return SendCommandPacket(curTSGDongle.USBDongleInfo.DeviceHandle, TxBuffer, TxBuffer.Length);
       }
