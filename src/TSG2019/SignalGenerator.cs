@@ -13,12 +13,12 @@ namespace TSG2019
   {
     //================================================================
     #region "Definition"
+    /// <summary>
+    /// The type comes from characters 2 to 4 of the serial number (see GetDongleType). It picks
+    /// the pulse offsets and the limits for timing and amplitude.
+    /// </summary>
     private enum DongleType
     {
-      /// <summary>
-      /// The type comes from characters 2 to 4 of the serial number (see GetDongleType). It picks
-      /// the pulse offsets and the limits for timing and amplitude.
-      /// </summary>
       VSG6G2  = 0x0,  //VSG4030H/VSG6030E/VSG8030E can be recognized as VSG6G2
       VSG2G5  = 0x1,  //VSG5020L/VSG6020A can be recognized as VSG2G5
       UNKNOWN = 0x2
@@ -585,7 +585,7 @@ namespace TSG2019
         cal = cal - delayOffset;
 
       // 72 ticks per microsecond at 72 MHz.
-      UInt32 cnt = cal * 72; // fpkl2 = 72 000 000 Hz
+      UInt32 cnt = cal * 72; // fplk2 = 72 000 000 Hz
 
       if (_name == "main")
       {
